@@ -109,7 +109,7 @@ namespace Cvb
         public static Int32 AQS12CalculateExtrinsicMatrix(Image.IMG rangeMapImage, Int32 planeIndex, PointD[] points, Double topBasePlaneDistance,
             out Transformation extrinsicTransformation)
         {
-            return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, (CALIBRATOR)null, points, topBasePlaneDistance, out extrinsicTransformation);
+            return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, null, points, topBasePlaneDistance, out extrinsicTransformation);
         }
 
         /// <inheritdoc cref="AQS12CalculateExtrinsicMatrix(Image.IMG, Int32, Core3D.PointD[], Double, out Core3D.Transformation)"/>
@@ -134,7 +134,7 @@ namespace Cvb
         /// <returns>0 on success, otherwise &lt; 0.</returns>
         public static Int32 AQS12CalculateExtrinsicMatrix(Image.IMG rangeMapImage, Int32 planeIndex, PointD[] points, Double topBasePlaneDistance, out Transformation extrinsicTransformation, out PointD[] residuals)
         {
-           return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, (CALIBRATOR) null, points, topBasePlaneDistance, out extrinsicTransformation, out residuals);
+           return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, null, points, topBasePlaneDistance, out extrinsicTransformation, out residuals);
         }
 
         /// <inheritdoc cref="AQS12CalculateExtrinsicMatrix(Image.IMG, Int32, Core3D.PointD[], Double, out Core3D.Transformation, out Core3D.PointD[])"/>
@@ -147,7 +147,7 @@ namespace Cvb
         public static Int32 AQS12CalculateExtrinsicMatrix(Image.IMG rangeMapImage, Int32 planeIndex, Int32 left, Int32 top, Int32 right, Int32 bottom, PointD[] points, Double topBasePlaneDistance,
             out Transformation extrinsicTransformation)
         {
-            return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, left, top, right, bottom, (CALIBRATOR) null, points, topBasePlaneDistance, out extrinsicTransformation);
+            return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, left, top, right, bottom, null, points, topBasePlaneDistance, out extrinsicTransformation);
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace Cvb
         public static Int32 AQS12CalculateExtrinsicMatrix(Image.IMG rangeMapImage, Int32 planeIndex, Int32 left, Int32 top, Int32 right, Int32 bottom, PointD[] points, Double topBasePlaneDistance,
             out Transformation extrinsicTransformation, out PointD[] residuals)
         {
-            return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, left, top, right, bottom, (CALIBRATOR) null, points, topBasePlaneDistance, out extrinsicTransformation, out residuals);
+            return AQS12CalculateExtrinsicMatrix(rangeMapImage, planeIndex, left, top, right, bottom, null, points, topBasePlaneDistance, out extrinsicTransformation, out residuals);
         }
 
 
@@ -225,7 +225,7 @@ namespace Cvb
                     }
                 }
 
-                extrinsicTransformation.Matrix = (System.Array)newmatrix;
+                extrinsicTransformation.Matrix = newmatrix;
             }
 
             return res;
